@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Assets.CoinSmashers.Scripts
+{
+    public class BaseBoard : MonoBehaviour
+    {
+    
+    }
+}
