@@ -256,10 +256,10 @@ public class Server : MonoBehaviour
                     
                         var smtp = new SmtpClient
                         {
-                            Port = 587,
+                            Port = int.Parse(Environment.GetEnvironmentVariable("PCG_SMTP_PORT") ?? "587"),
                             DeliveryMethod = SmtpDeliveryMethod.Network,
                             UseDefaultCredentials = false,
-                            Host = "smtp.gmail.com",
+                            Host = Environment.GetEnvironmentVariable("PCG_SMTP_HOST") ?? "smtp.gmail.com",
                             EnableSsl = true,
                             Credentials = NetworkCredential,
                         };
