@@ -18,7 +18,7 @@ public class Battle : MonoBehaviour
     static readonly Vector2[] SeatSpots = { new Vector2(4, 0), new Vector2(0, 4), new Vector2(-4, 0), new Vector2(0, -4) };
 
     private Room room;
-    private PcgUser[] players = new PcgUser[SeatCount];
+    private PcgUser[] players;
     private Vector2[] coins = new Vector2[SeatCount];
     private bool[] onBoard = new bool[SeatCount];
     private int turn;
