@@ -14,6 +14,11 @@ namespace UnityEngine.Events
             listeners.Add(call);
         }
 
+        public void RemoveListener(UnityAction<T0, T1> call)
+        {
+            listeners.Remove(call);
+        }
+
         // As in Unity, a listener added while this runs is called from the next Invoke on.
         public void Invoke(T0 arg0, T1 arg1)
         {

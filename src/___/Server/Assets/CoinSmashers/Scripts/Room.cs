@@ -356,6 +356,8 @@ public class Room : MonoBehaviour
     private void DeleteRoom()
     {
         isOnDeleteSequence = true;
+        server.Network.onPacketArrive.RemoveListener(OnPacketArrive);
+        server.RoomList.Remove(this);
         var unload = SceneManager.UnloadSceneAsync(gameObject.scene);
     }
 

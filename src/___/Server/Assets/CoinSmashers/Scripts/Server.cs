@@ -11,6 +11,7 @@ public class Server : MonoBehaviour
 {
     List<Client> clientList = new List<Client>();
     List<Room> roomList = new List<Room>();
+    int nextRoomId;
 
     private NetworkManager network;
     private SqlManager sqlManager;
@@ -20,6 +21,7 @@ public class Server : MonoBehaviour
     public SqlManager SqlManager => sqlManager;
     public NetworkManager Network => network;
     public List<Client> ClientList => clientList;
+    public List<Room> RoomList => roomList;
 
     private void Start()
     {
@@ -46,7 +48,7 @@ public class Server : MonoBehaviour
 
         var room = s.GetRootGameObjects()[0].GetComponent<Room>();
 
-        room.RoomInitialize(this, roomList.Count, coinPrice);
+        room.RoomInitialize(this, nextRoomId++, coinPrice);
         roomList.Add(room);
 
         return room;
