@@ -13,7 +13,7 @@ if [ -n "$packages" ]; then
 fi
 
 mariadb-admin ping >/dev/null 2>&1 || service mariadb start
-mariadb < src/___/Server/pcg.sql
+mariadb < src/Server/pcg.sql
 
 # The mail server: STARTTLS on a self-signed certificate for localhost, mail delivered into .mail/Maildir.
 mkdir -p .mail
