@@ -98,8 +98,7 @@ public class Room : MonoBehaviour
     {
         for (int i = 0; i < MaxPlayer; i++)
         {
-            ref RoomSlot slot = ref slotList[i];
-            slot.onPlayClient = slotList[i].client?.User;
+            slotList[i].onPlayClient = slotList[i].client?.User;
             slotList[i].isReady = false;
         }
 
@@ -358,7 +357,7 @@ public class Room : MonoBehaviour
         isOnDeleteSequence = true;
         server.Network.onPacketArrive.RemoveListener(OnPacketArrive);
         server.RoomList.Remove(this);
-        var unload = SceneManager.UnloadSceneAsync(gameObject.scene);
+        SceneManager.UnloadSceneAsync(gameObject.scene);
     }
 
     public void SendPacketToUser(WebSocketPacket packet, PcgUser user)
