@@ -62,7 +62,9 @@ public class BattleTests
         Assert.Equal(1f, (float)(await admin.WaitBattle(e => (int)e["Turn"] == 2))["Coins"][0]["X"]);
 
         await admin.Send("PacketReqExitRoom");
-        other.Dispose();
+        await admin.Gold();
+        await other.Send("PacketReqExitRoom");
+        await other.Gold();
         await admin.Send("PacketReqJoinRoom", new { CoinPriceType = "n10000" });
         Assert.Equal(2f, (float)(await admin.Wait("PacketPhysics"))["Physics"]["Power"]);
         await admin.Send("PacketPhysics", new { Physics = new { Power = 1f, Bounciness = 0.5f } });

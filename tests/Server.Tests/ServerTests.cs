@@ -121,7 +121,7 @@ public class ServerTests
         await a.Send("PacketReqExitRoom");
         await b.WaitRoom(e => (int)e["HostId"] == b.Id && !e["UserIds"].Values<int>().Contains(a.Id));
         await b.Send("PacketReqExitRoom");
-        await Task.Delay(200);
+        await b.Gold();
         Assert.DoesNotContain(TestClient.Server.RoomList, e => e.Id == room);
         Assert.NotEqual(room, await a.Join("n1000"));
     }
